@@ -48,10 +48,11 @@ namespace Mazeblock
                 _settingDlg = true;
                 Window parent = Window.GetWindow(this)!;   //  親のウインドウ
                 // Dropping Topmost keeps the dialog from being hidden behind the window. It is
-                // then set back to true, whatever its earlier value.
+                // then given back its earlier value.
+                bool topmost = parent.Topmost;
                 parent.Topmost = false;
                 PrintDlg();             //  「印刷の設定画面」を開く
-                parent.Topmost = true;
+                parent.Topmost = topmost;
                 _settingDlg = false;
                 return;
             }

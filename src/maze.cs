@@ -573,6 +573,7 @@ namespace Mazeblock
                     }
                 }
             }
+            _dis--;     //  出口への一歩を戻す
         }
         //  ファイルにして出力する
         private void makeFile(List<string> list, Dictionary<(int, int), uint> maze)
@@ -612,7 +613,7 @@ namespace Mazeblock
             for (int k = 0; k < 4; k++)         //  前後左右４方向を順に探す
             {
                 int di = pos + _dir[k];
-                if (0 <= di && di < _MazeSize)          //  東西はみ出ていない
+                if (0 <= di && di < _MazeSize && (1 < k || di / _Width == pos / _Width))    //  東西はみ出ていない
                 {
                     int x = di % _Width;
                     int y = di / _Width;
