@@ -10,13 +10,10 @@ namespace ControlLibrary
 {
     internal class SaverHost : HwndHost
     {
-        private const int WS_CHILD = 0x40000000;
-        private const int WS_VISIBLE = 0x10000000;
-        private const int WS_CLIPCHILDREN = 0x02000000;
-        private const int SS_BLACKRECT = 0x0004;
+        private const uint SS_BLACKRECT = 0x0004;
 
         [DllImport("user32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
-        private static extern IntPtr CreateWindowEx(int exStyle, string className, string windowName, int style,
+        private static extern IntPtr CreateWindowEx(int exStyle, string className, string windowName, uint style,
             int x, int y, int width, int height, IntPtr parent, IntPtr menu, IntPtr instance, IntPtr param);
         [DllImport("user32.dll")]
         private static extern bool DestroyWindow(IntPtr hwnd);
@@ -25,7 +22,7 @@ namespace ControlLibrary
         {
             // HwndHost gives it its place and size at layout
             IntPtr hwnd = CreateWindowEx(0, "static", string.Empty,
-                WS_CHILD | WS_VISIBLE | WS_CLIPCHILDREN | SS_BLACKRECT,
+                Win32API.WS_CHILD | Win32API.WS_VISIBLE | Win32API.WS_CLIPCHILDREN | SS_BLACKRECT,
                 0, 0, 0, 0, hwndParent.Handle, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero);
             return new HandleRef(this, hwnd);
         }
