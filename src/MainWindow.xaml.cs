@@ -196,7 +196,7 @@ namespace Mazeblock
                return null;
 
             BitmapImage b = new BitmapImage();
-            FileStream f = File.OpenRead(image);
+            using FileStream f = File.OpenRead(image);
             b.BeginInit();
             b.CacheOption = BitmapCacheOption.OnLoad;
             b.StreamSource = f;
@@ -320,13 +320,12 @@ namespace Mazeblock
             string path = App.SaverCopy();   //デバッグ実行時は恐らく失敗
 
             if(App.OutSaver || (ModifierKeys.Shift == Keyboard.Modifiers)) {
-               using(Process p = new Process()) {
-                  p.StartInfo.FileName = "rundll32.exe";
-                  p.StartInfo.Arguments = "desk.cpl,InstallScreenSaver " + path;
-                  p.Exited += Exited;  //プロセス終了を待たないのでダイアログとして使えない
-                  p.EnableRaisingEvents = true;
-                  p.Start();
-               }
+               Process p = new Process();   //破棄すると Exited が来ない
+               p.StartInfo.FileName = "rundll32.exe";
+               p.StartInfo.Arguments = "desk.cpl,InstallScreenSaver " + path;
+               p.Exited += Exited;  //プロセス終了を待たないのでダイアログとして使えない
+               p.EnableRaisingEvents = true;
+               p.Start();
             }
             else {
                Window s = new PreviewSaver(path, false, true) {
@@ -337,7 +336,7 @@ namespace Mazeblock
                Exited(null, EventArgs.Empty);
             }
          }
-         catch {}
+         catch { _preview = false; }
       }
 
       private void Version_Click(object sender, RoutedEventArgs e) =>

@@ -115,8 +115,8 @@ namespace Mazeblock
                 }
                 else
                 {   //　選択したプリンタで全ページを印刷する
-                    // All pages go to the queue chosen in the dialog.
-                    System.Printing.PrintQueue.CreateXpsDocumentWriter(pd.PrintQueue).Write(Document as FixedDocument);
+                    // All pages go to the queue chosen in the dialog, with its ticket.
+                    System.Printing.PrintQueue.CreateXpsDocumentWriter(pd.PrintQueue).Write(Document as FixedDocument, ticket);
                 }
             }
             catch (System.Exception)    //  例外処理

@@ -349,6 +349,7 @@ namespace Mazeblock
             string line = String.Empty;
             int width = 0, height = 0;
             (int X, int Y) entr, exit;
+            byte[,] grid = _pMaze;      //  読み込みに失敗したら元の迷路に戻す
             try
             {
                 // The first line is always taken as the header. Each later line is read as one row
@@ -459,8 +460,10 @@ namespace Mazeblock
             }
             catch (Exception e)
             {
+                _pMaze = grid;
                 (Application.Current.MainWindow as MainWindow)!.MsgPopup(e.Message, 2000);
-                // Every validation failure and I/O error reaches the popup above with its message.
+                // Every validation failure and I/O error reaches the popup above with its message,
+                // and the grid that was there before stays.
                 return false;
             }
             //  迷路のサイズを更新する

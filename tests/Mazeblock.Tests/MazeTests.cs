@@ -49,11 +49,9 @@ namespace Mazeblock.Tests
                 Maze maze = new();
                 maze.Create(5, 5);
                 Assert.True(maze.Analysis());
+                //  A pillar's walls close pockets, but none reaches the outer wall: the doors meet.
                 Assert.Equal(Shortest(maze), maze.DisMin);
-                if (0 == maze.DisMin)
-                {
-                    continue;   //  the walls closed the doors apart
-                }
+                Assert.True(0 < maze.DisMin);
                 AssertRoute(maze, maze.MinRoot, maze.DisMin);
                 Assert.True(maze.DisMin <= maze.DisMax);
                 AssertRoute(maze, maze.MaxRoot, maze.DisMax);
