@@ -69,10 +69,10 @@ namespace Mazeblock
         /// </summary>
         private int[] _dir = new int[4];                        //　4方向（マップを格納して配列）
         /// <summary>
-        /// The index equals the cell code, so MazeList prints _pcc[code] and Load maps a symbol
+        /// The index equals the cell code, so MazeList prints _symbols[code] and Load maps a symbol
         /// back to its index.
         /// </summary>
-        private string[] _pcc = new string[4];                  //　迷路の印刷用記号
+        private string[] _symbols = new string[4];              //　迷路の印刷用記号
 
         public int DisMin { get { return _disMin; } }
         public int DisMax { get { return _disMax; } }
@@ -97,10 +97,10 @@ namespace Mazeblock
 
         public Maze()
         {
-            _pcc[0] = "　";
-            _pcc[1] = "■";
-            _pcc[2] = "○";
-            _pcc[3] = "☆";
+            _symbols[0] = "　";
+            _symbols[1] = "■";
+            _symbols[2] = "○";
+            _symbols[3] = "☆";
         }
         /// <summary>
         /// A size of 2w+1 by 2h+1 cells keeps pillars on even coordinates with passages between
@@ -212,8 +212,7 @@ namespace Mazeblock
             // search writes. A corner exit takes the value of the later test. The result is false
             // for any other cell.
             type = 0;   //  0は中央
-            var mmm = _termPos;
-            if (mmm.X != x || mmm.Y != y) { return false; }
+            if (_termPos.X != x || _termPos.Y != y) { return false; }
             x = _exitPos.X;
             y = _exitPos.Y;
             int mw = _Width - 1;
@@ -300,7 +299,7 @@ namespace Mazeblock
                 {
                     int x = n % _Width;
                     int y = n / _Width;
-                    sb.Append(_pcc[_pMaze[x, y]]);
+                    sb.Append(_symbols[_pMaze[x, y]]);
                     if (x == _Width - 1)
                     {
                         slist.Add(sb.ToString());
@@ -404,11 +403,11 @@ namespace Mazeblock
                                 int m = count / width;
                                 string buff = line.Substring(i, 1);
                                 // 9 marks a symbol with no match. The arrows written in modes 1
-                                // and 2 are not in _pcc, so such files are rejected.
+                                // and 2 are not in _symbols, so such files are rejected.
                                 _pMaze[n, m] = 9;
-                                for (int j = 0; j < _pcc.Length; j++)
+                                for (int j = 0; j < _symbols.Length; j++)
                                 {
-                                    if (buff == _pcc[j])
+                                    if (buff == _symbols[j])
                                     {
                                         _pMaze[n, m] = (byte)j;
                                         break;
@@ -591,10 +590,10 @@ namespace Mazeblock
                 if (!maze.TryGetValue((x, y), out uint val)) { val = _pMaze[x, y]; }
                 switch (val)
                 {
-                    case 0: sb.Append(_pcc[0]); break;
-                    case 1: sb.Append(_pcc[1]); break;
-                    case 2: sb.Append(_pcc[2]); break;
-                    case 3: sb.Append(_pcc[3]); break;
+                    case 0: sb.Append(_symbols[0]); break;
+                    case 1: sb.Append(_symbols[1]); break;
+                    case 2: sb.Append(_symbols[2]); break;
+                    case 3: sb.Append(_symbols[3]); break;
                     case 4: sb.Append('→'); break;
                     case 5: sb.Append('←'); break;
                     case 6: sb.Append('↓'); break;
