@@ -31,7 +31,7 @@ namespace Mazeblock
       private const long WS_MAXIMIZEBOX = 0x00010000;
       private const int WM_EXITSIZEMOVE = 0x0232;
       private int WidthSize;
-      private int HightSize;
+      private int HeightSize;
       private int Pattern;
       private int RootType;
       private bool SizeUpdate;
@@ -114,9 +114,9 @@ namespace Mazeblock
       public void UpdateBlock(double w, double h)
       {
          WidthSize = (int)(w / (BlockSize * 2) + 0.5) - 1;
-         HightSize = (int)(h / (BlockSize * 2) + 0.5) - 1;
+         HeightSize = (int)(h / (BlockSize * 2) + 0.5) - 1;
          Offset.X = (w - (((WidthSize * 2) + 1) * BlockSize)) / 2;
-         Offset.Y = (h - (((HightSize * 2) + 1) * BlockSize)) / 2;
+         Offset.Y = (h - (((HeightSize * 2) + 1) * BlockSize)) / 2;
          SizeUpdate = false;
       }
 
@@ -128,8 +128,8 @@ namespace Mazeblock
          int h = (int)(Height / (s * 2));
          if((3 <= w) && (3 <= h)) {
             int c = (w * 2) * (h * 2);
-            if(2500 < c) {
-               limit = (int)Math.Sqrt(Width * Height / 2500d) + 1;
+            if(Maze.MaxBlocks < c) {
+               limit = (int)Math.Sqrt(Width * Height / Maze.MaxBlocks) + 1;
                over = true;
                return false;
             }
@@ -443,7 +443,7 @@ namespace Mazeblock
                      if(File.Exists(path)) {
                         if(_maze.Load(path)) {
                            WidthSize = (_maze.Width - 1) / 2;
-                           HightSize = ((_maze.MazeSize / _maze.Width) - 1) / 2;
+                           HeightSize = ((_maze.MazeSize / _maze.Width) - 1) / 2;
                            LoadingMode = true;
                            CreateMaze();
                            return true;
@@ -596,8 +596,7 @@ namespace Mazeblock
       private void ShowConfiguration() //設定ダイアログ
       {
          SettingDlg d = new SettingDlg() { Owner = this };
-         bool f = false;
-         if(f == d.ShowDialog()) return;
+         if(false == d.ShowDialog()) return;
          SetBackground();
          Mazedraw();    //リセット
       }
@@ -792,17 +791,17 @@ namespace Mazeblock
          if(LoadingMode) {
             Libs.BorderSize(out int l, out int t, 2);     //枠サイズ
             int w = (int)((WidthSize + 0.5) * BlockSize * 2) + l;
-            int h = (int)((HightSize + 0.5) * BlockSize * 2) + t;
+            int h = (int)((HeightSize + 0.5) * BlockSize * 2) + t;
             this.Width = (w + BlockSize);
             this.Height = (h + BlockSize);
 
             Offset.X = (myGrid.ActualWidth - (((WidthSize * 2) + 1) * BlockSize)) / 2;
-            Offset.Y = (myGrid.ActualHeight - (((HightSize * 2) + 1) * BlockSize)) / 2;
+            Offset.Y = (myGrid.ActualHeight - (((HeightSize * 2) + 1) * BlockSize)) / 2;
 
             func = " (Replay)";
          }
          else
-            _maze.Create(WidthSize, HightSize, move);
+            _maze.Create(WidthSize, HeightSize, move);
 
          Title = $"{Properties.Resources.AppName} {_maze.Width}x{_maze.MazeSize / _maze.Width}{func}";
          _maze.Analysis();
