@@ -62,9 +62,9 @@ namespace Mazeblock
                 {
                     // Any failure here, including having no default printer, shows the same error
                     // box.
-                    PrintQueue lps = LocalPrintServer.GetDefaultPrintQueue(); //規定のプリンタキューを取得
-                    XpsDocumentWriter xw = PrintQueue.CreateXpsDocumentWriter(lps);
-                    PrintTicket ticket = lps.DefaultPrintTicket;
+                    PrintQueue queue = LocalPrintServer.GetDefaultPrintQueue(); //規定のプリンタキューを取得
+                    XpsDocumentWriter xw = PrintQueue.CreateXpsDocumentWriter(queue);
+                    PrintTicket ticket = queue.DefaultPrintTicket;
                     ticket.PageOrientation = PageOrient;
                     ticket.PageMediaSize = PageSize;
                     EventCreate?.Invoke(this, ticket);  //  印刷前のイベント

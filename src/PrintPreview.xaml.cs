@@ -29,8 +29,8 @@ namespace Mazeblock
         /// レガシー印刷ダイアログに切り替えたか
         /// </summary>
         private bool _Legacy = false;
-        private List<List<String>> Data1;
-        private List<(string, Image)> Data2;
+        private List<List<String>> TextPages;
+        private List<(string, Image)> ImagePages;
         private Size Drawarea;
         private int Xblock;
         private ColorTheme _Theme = new ColorTheme();
@@ -52,10 +52,10 @@ namespace Mazeblock
             //スタイル初期化
             SourceInitialized += (s, e) =>
             {
-                long fld = Win32API.GetWindowLongPtr(Handle, -16);
+                long style = Win32API.GetWindowLongPtr(Handle, -16);
                 //最小化ボタン無効
-                fld &= ~0x00020000u;
-                Win32API.SetWindowLongPtr(Handle, -16, (IntPtr)fld);
+                style &= ~0x00020000u;
+                Win32API.SetWindowLongPtr(Handle, -16, (IntPtr)style);
                 Win32API.SetWindowPosition(Settings.Default.PrintvwDlg, this, true, false);
             };
             Closing += (s, e) =>
@@ -74,12 +74,12 @@ namespace Mazeblock
         }
         public PrintPreview(List<List<String>> list, Size area, int block) : this(area)
         {
-            Data1 = list;
+            TextPages = list;
             Xblock = block;
         }
         public PrintPreview(List<(string, Image)> list, Size area) : this(area)
         {
-            Data2 = list;
+            ImagePages = list;
         }
 
         private void PrintPreview_Loaded(object sender, RoutedEventArgs e)
@@ -95,11 +95,11 @@ namespace Mazeblock
             {
                 //デフォルトプリンタのプリントチケット取得
                 PrintQueue printQueue = LocalPrintServer.GetDefaultPrintQueue();
-                XpsDocumentWriter xcsdw = PrintQueue.CreateXpsDocumentWriter(printQueue);
-                PrintTicket ptcket = printQueue.DefaultPrintTicket;
-                ptcket.PageOrientation = dview.PageOrient;
-                ptcket.PageMediaSize = dview.PageSize;
-                PrintData(this, ptcket);
+                XpsDocumentWriter writer = PrintQueue.CreateXpsDocumentWriter(printQueue);
+                PrintTicket ticket = printQueue.DefaultPrintTicket;
+                ticket.PageOrientation = dview.PageOrient;
+                ticket.PageMediaSize = dview.PageSize;
+                PrintData(this, ticket);
             }
             catch
             {
@@ -122,11 +122,11 @@ namespace Mazeblock
                 ticket.PageMediaSize = new PageMediaSize(height, width);
                 (width, height) = (height, width);
             }
-            if (Data1 != null)
+            if (TextPages != null)
             {
                 Simple(new Size(width, height));
             }
-            else if (Data2 != null)
+            else if (ImagePages != null)
             {
                 Graphic(new Size(width, height));
             }
@@ -147,7 +147,7 @@ namespace Mazeblock
             FontFamily fontfamily = new FontFamily("ＭＳ ゴシック");
             double fsize = Drawarea.Width / (Xblock * 1.2) * scale;
             //ページごとのデータ
-            foreach (List<String> dat1 in Data1)
+            foreach (List<String> textPage in TextPages)
             {
                 //データのページを作る
                 FixedPage page = new FixedPage();
@@ -161,7 +161,7 @@ namespace Mazeblock
                 double x = 80;
                 double y = 80;
                 //データを並べてレイアウト
-                foreach (String part in dat1)
+                foreach (String part in textPage)
                 {
                     TextBlock text = new TextBlock();
                     text.FontFamily = fontfamily;
@@ -189,7 +189,7 @@ namespace Mazeblock
         private void Graphic(Size paper)
         {
             FixedDocument doc = new FixedDocument();
-            foreach (var dat2 in Data2)
+            foreach (var imagePage in ImagePages)
             {
                 double scale;
                 {
@@ -202,13 +202,13 @@ namespace Mazeblock
                     Name = "Title",
                     FontFamily = new FontFamily("ＭＳ ゴシック"),
                     FontSize = 24,
-                    Text = dat2.Item1,
+                    Text = imagePage.Item1,
                 };
                 Canvas.SetTop(text, 20);
                 Canvas.SetLeft(text, 30);
                 Image image = new Image
                 {
-                    Source = dat2.Item2.Source,
+                    Source = imagePage.Item2.Source,
                 };
                 TransformGroup transform = new TransformGroup();
                 transform.Children.Add(new ScaleTransform(scale, scale));
@@ -256,10 +256,10 @@ namespace Mazeblock
         }
 
         //ウィンドウ操作 (WM_SYSCOMMAND)
-        private void Restores_Click(object sender, RoutedEventArgs e) { Win32API.SendMessage(Handle, 0x0112, (IntPtr)0xF120, IntPtr.Zero); }
-        private void Move_Click(object sender, RoutedEventArgs e) { Win32API.SendMessage(Handle, 0x0112, (IntPtr)0xF010, IntPtr.Zero); }
-        private void Size_Click(object sender, RoutedEventArgs e) { Win32API.SendMessage(Handle, 0x0112, (IntPtr)0xF000, IntPtr.Zero); }
-        private void Maximum_Click(object sender, RoutedEventArgs e) { Win32API.SendMessage(Handle, 0x0112, (IntPtr)0xF030, IntPtr.Zero); }
+        private void Restores_Click(object sender, RoutedEventArgs e) { Win32API.SendMessage(Handle, Win32API.WM_SYSCOMMAND, (IntPtr)0xF120, IntPtr.Zero); }
+        private void Move_Click(object sender, RoutedEventArgs e) { Win32API.SendMessage(Handle, Win32API.WM_SYSCOMMAND, (IntPtr)Win32API.SC_MOVE, IntPtr.Zero); }
+        private void Size_Click(object sender, RoutedEventArgs e) { Win32API.SendMessage(Handle, Win32API.WM_SYSCOMMAND, (IntPtr)Win32API.SC_SIZE, IntPtr.Zero); }
+        private void Maximum_Click(object sender, RoutedEventArgs e) { Win32API.SendMessage(Handle, Win32API.WM_SYSCOMMAND, (IntPtr)0xF030, IntPtr.Zero); }
         private void Version_Click(object sender, RoutedEventArgs e) { App.AboutDlg(Handle); }
         private void Close_Click(object sender, RoutedEventArgs e) { Close(); }
 
