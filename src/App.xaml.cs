@@ -286,8 +286,8 @@ namespace Mazeblock
                     {
                         savVer = new Version(FileVersionInfo.GetVersionInfo(dest_scr).FileVersion ?? string.Empty);
                     }
-                    Version appVar = new Version(FileVersionInfo.GetVersionInfo(entry_exe).FileVersion ?? string.Empty);
-                    if (savVer < appVar)
+                    Version appVer = new Version(FileVersionInfo.GetVersionInfo(entry_exe).FileVersion ?? string.Empty);
+                    if (savVer < appVer)
                     {
                         File.Copy(entry_exe, dest_scr, true);
                         int dlen = dest_scr.Length - 4;
@@ -454,8 +454,8 @@ namespace Mazeblock
             VerInfo.Copyright = $"Copyright 2015-2026.";
             VerInfo.IconImage = new System.Windows.Media.Imaging.BitmapImage(new Uri("pack://application:,,,/Resources/mazeblock.ico"));
 
-            var wSave = new AboutDialog(VerInfo);
-            wSave.Show3(hwnd, null);
+            var about = new AboutDialog(VerInfo);
+            about.Show3(hwnd, null);
         }
     }
 }
