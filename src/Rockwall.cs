@@ -7,12 +7,11 @@ using System.Windows.Media;
 
 namespace Mazeblock {
 internal class Rockwall {
-    public static bool
-    Create(Brush brs) {
-       var color = (brs as SolidColorBrush)!.Color;
-       var path = App.RockwallPath;
+    public static bool Create(Brush brs) {
+        var color = (brs as SolidColorBrush)!.Color;
+        var path = App.RockwallPath;
         if (File.Exists(path)) {
-            if (   color.Equals( Mazeblock.Properties.Settings.Default.ImageColor[0] )) {
+            if (color.Equals(Mazeblock.Properties.Settings.Default.ImageColor[0])) {
                 return true;
             }
         }
@@ -33,23 +32,23 @@ internal class Rockwall {
         geo.Children.Add(new RectangleGeometry(new Rect( 64, 64, 64, 64)));
         GeometryDrawing wall = new(new LinearGradientBrush() {
                 GradientStops = {
-                            new GradientStop(Colors.Black, 0.0),
-                            new GradientStop(Colors.Gray , 1.0)
+                    new GradientStop(Colors.Black, 0.0),
+                    new GradientStop(Colors.Gray, 1.0)
                 }
             }, null, geo
         );
 
-        DrawingGroup dg   = new();
+        DrawingGroup dg = new();
         dg.Children.Add(back);
         dg.Children.Add(wall);
-        dbrush.Drawing    = dg;
+        dbrush.Drawing = dg;
 
         dbrush.Viewport   = new Rect(0, 0, 0.2, 0.2);
         dbrush.TileMode   = TileMode.Tile;
         rect.Fill         = dbrush;
 
-        Canvas    canvas  = new();
-        canvas.Width  = canvas.Height = 256;
+        Canvas canvas = new();
+        canvas.Width = canvas.Height = 256;
         canvas.Children.Add(rect);
 
         if (RectControl.ImageSave(canvas, path)) {
